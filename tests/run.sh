@@ -5,6 +5,7 @@ set -u
 root=$(cd "$(dirname "$0")/.." && pwd)
 exe=$root/src/bin/Debug/net48/BrabeRex.exe
 url='http://127.0.0.1:8000?source=desktop_app'
+page='Query: source=desktop_app'
 passed=0 failed=0 groups=''
 base=$(mktemp -d)
 
@@ -33,14 +34,14 @@ launch() {
     group=$!
     groups="$groups $group"
     wait "$group"
-    for _ in $(seq 50); do grep -q 'Query: source=desktop_app' "$tmp/out" && break; sleep 0.1; done
+    for _ in $(seq 50); do grep -q "$page" "$tmp/out" && break; sleep 0.1; done
 }
 
 expect() { "$@" || { echo "  expected: $*"; bad=1; }; }
 server_dir() { readlink "/proc/$(pgrep -g "$group" php)/cwd"; }
 browser_opened() {
     grep -qF -- "msedge.exe stand-in got: --app=$url --window-size=1366,850" "$tmp/out" &&
-        grep -q 'Query: source=desktop_app' "$tmp/out"
+        grep -q "$page" "$tmp/out"
 }
 
 test_beside_project_obdenex() {
@@ -49,7 +50,7 @@ test_beside_project_obdenex() {
     mkdir "$tmp/launcher"
     launch "$tmp/launcher"
     expect [ "$(server_dir)" = "$tmp/project_obdenex" ]
-    expect grep -q 'Query: source=desktop_app' <(curl -s "$url")
+    expect grep -q "$page" <(curl -s "$url")
     expect [ "$(curl -s http://127.0.0.1:3000/ping)" = /ping ]
     expect grep -qx "URL=$url" "$tmp/home/Desktop/BrabeRex.url"
     expect grep -qx "IconFile=$tmp/project_obdenex/desktop/app.ico" "$tmp/home/Desktop/BrabeRex.url"
@@ -93,6 +94,5 @@ run test_beside_project_obdenex
 run test_ports_answer_and_own_folder_wins
 stop
 run test_under_project_without_bot_keeps_shortcut
-stop
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
