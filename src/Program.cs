@@ -30,7 +30,7 @@ namespace BrabeRex
             // 1. Cek & STart Server Web (Port 8000)
             if (!IsPortOpen("127.0.0.1", 8000))
             {
-                StartProcessSilently("php", "artisan serve --host=0.0.0.0 --port=8000", appBaseDir);
+                StartProcessSilently("php", "artisan serve --host=127.0.0.1 --port=8000", appBaseDir);
             }
 
             // 2. Cek & Start Bot Python (Port 3000)

@@ -38,6 +38,8 @@ launch() {
 }
 
 expect() { "$@" || { echo "  expected: $*"; bad=1; }; }
+# listeners HEXPORT: the local addresses listening on that port, from /proc/net/tcp and tcp6.
+listeners() { awk -v port=":$1" '$4 == "0A" && substr($2, length($2) - 4) == port { print $2 }' /proc/net/tcp /proc/net/tcp6; }
 server_dir() { readlink "/proc/$(pgrep -g "$group" php)/cwd"; }
 browser_opened() {
     grep -qF -- "msedge.exe stand-in got: --app=$url --window-size=1366,850" "$tmp/out" &&
@@ -50,6 +52,7 @@ test_beside_project_obdenex() {
     mkdir "$tmp/launcher"
     launch "$tmp/launcher"
     expect [ "$(server_dir)" = "$tmp/project_obdenex" ]
+    expect [ "$(listeners 1F40)" = 0100007F:1F40 ]
     expect grep -q "$page" <(curl -s "$url")
     expect [ "$(curl -s http://127.0.0.1:3000/ping)" = /ping ]
     expect grep -qx "URL=$url" "$tmp/home/Desktop/BrabeRex.url"
