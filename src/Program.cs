@@ -175,8 +175,7 @@ namespace BrabeRex
                     using (StreamWriter writer = new StreamWriter(shortcutPath))
                     {
                         writer.WriteLine("[InternetShortcut]");
-                        // This must match AppUrl, which is written separately above.
-                        writer.WriteLine("URL=http://127.0.0.1:8000?source=desktop_app");
+                        writer.WriteLine("URL=" + AppUrl);
                         
                         // Gunakan file .ico statis yang telah disediakan
                         string icoPath = Path.Combine(projectDir, "desktop", "app.ico");
